@@ -160,8 +160,8 @@ namespace Microsoft.Web.WebView2.Core
             else if (verb == "open")
             {
                 var request = new CoreWebView2NewWindowRequestedEventArgs { Uri = argument };
-                if (NewWindowRequested != null) NewWindowRequested(this, request);
-                Print("nova janela " + argument + (request.Handled ? " tratada pelo launcher" : " ignorada"));
+                try { if (NewWindowRequested != null) NewWindowRequested(this, request); }
+                finally { Print("nova janela " + argument + (request.Handled ? " tratada pelo launcher" : " aberta na view")); }
             }
             else if (verb == "fullscreen")
             {

@@ -62,15 +62,25 @@ namespace SaveState.Tests
             Expect(Toolbar, "carregada do arquivo local");
             Expect(Game, "carregada, sem buscar na rede");
             Expect(Toolbar + "script window.setGameTitle", "(\"Need for Speed Most Wanted\")");
-            // Commands from the game page are dropped: fullscreen stays off.
-            Send("nfsmwo post __fullscreen");
+            // Commands from the game page are dropped; its own fullscreen element is followed.
+            Send("nfsmwo post __mute:true");
+            Send("nfsmwo fullscreen");
+            Send("controls.html post __ready");
+            Expect(Toolbar + "script", "setControlState(true,false)");
             Send("controls.html post __mute:true");
             Expect(Game + "mudo true");
-            Expect(Toolbar + "script", "setControlState(false,true)");
+            Expect(Toolbar + "script", "setControlState(true,true)");
             Send("controls.html post __settings");
             Expect(Game + "script", "#settings-button')?.click()");
             Send("controls.html post __fullscreen");
-            Expect(Toolbar + "script", "setControlState(true,true)");
+            Expect(Toolbar + "script", "setControlState(false,true)");
+            // Local views stay on savestate.local, game views on https; new windows never open in the app.
+            Send("nfsmwo go http://web.nfsmwo.com/");
+            Expect(Game + "navegação cancelada");
+            Send("controls.html go https://web.nfsmwo.com/");
+            Expect(Toolbar + "navegação cancelada");
+            Send("controls.html open http://example.org/");
+            Expect(Toolbar + "nova janela", "tratada pelo launcher");
             Send("controls.html post __home");
             Expect(Game + "fechada");
             Expect(Toolbar + "fechada");

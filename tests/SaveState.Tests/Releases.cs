@@ -7,6 +7,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
+// The tests share one signing key, which is not safe to use from two threads at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SaveState.Tests
 {
     /// <summary>

@@ -105,12 +105,18 @@ namespace SaveState.Tests
         }
 
         [Fact]
-        public void ASecondInstallLockOnTheSameFolderIsRefused()
+        public void TheInstallLockAndTheGateAdmitOneHolderAtATime()
         {
             string target = Path.Combine(Releases.NewFolder(), "SAVESTATE");
             using (UpdateCore.AcquireInstallLock(target))
                 Assert.ThrowsAny<IOException>(() => UpdateCore.AcquireInstallLock(target));
             UpdateCore.AcquireInstallLock(target).Dispose();
+
+            var gate = new OperationGate();
+            Assert.True(gate.TryEnter());
+            Assert.False(gate.TryEnter());
+            gate.Exit();
+            Assert.True(gate.TryEnter());
         }
 
         [Fact]
