@@ -23,7 +23,7 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2HostResourceAccessKind { DenyCors }
 
     public class CoreWebView2Settings
     {
