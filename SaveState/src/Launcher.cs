@@ -210,21 +210,21 @@ namespace SaveState
             // Returns at once when a launch or an install already holds the gate, so quick
             // repeated clicks open only one game.
             if (url == null || !launchGate.TryEnter()) return;
-            WebView2 loading = null, toolbar = null;
+            WebView2 gameView = null, toolbar = null;
             try
             {
                 // Disposes any game and toolbar already open before the new pair is built.
                 Home();
-                loading = await CreateWebView(false);
-                loading.Dock = DockStyle.Fill;
-                loading.CoreWebView2.IsMuted = muted;
+                gameView = await CreateWebView(false);
+                gameView.Dock = DockStyle.Fill;
+                gameView.CoreWebView2.IsMuted = muted;
                 // Must be registered before Source is set so the script runs on every document the
                 // game page creates.
-                if (id == "most-wanted") await loading.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(File.ReadAllText(Path.Combine(root, "web", "mwo-controls.js")));
+                if (id == "most-wanted") await gameView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(File.ReadAllText(Path.Combine(root, "web", "mwo-controls.js")));
                 toolbar = await CreateWebView(true);
                 toolbar.Dock = DockStyle.Top;
                 toolbar.Height = 58;
-                game = loading;
+                game = gameView;
                 controls = toolbar;
                 // An id starting with "outbreak" gives "Resident Evil Outbreak", "most-wanted"
                 // gives its own title, and any other valid id falls to Underground 2.
@@ -251,7 +251,7 @@ namespace SaveState
                 // Home disposes views already assigned to the fields; the locals also cover views
                 // created before that assignment.
                 Home();
-                if (loading != null) loading.Dispose();
+                if (gameView != null) gameView.Dispose();
                 if (toolbar != null) toolbar.Dispose();
                 MessageBox.Show(this, "Não foi possível abrir o jogo.\n" + exception.Message, "SAVESTATE");
             }
@@ -304,7 +304,7 @@ namespace SaveState
             else { FormBorderStyle = FormBorderStyle.Sizable; Bounds = previousBounds; WindowState = previousState; }
         }
 
-        private string Source()
+        private string UpdateSource()
         {
             string file = Path.Combine(root, "update-source.txt");
             // A missing file gives an empty string, which CheckUpdates treats as an unconfigured
@@ -318,12 +318,12 @@ namespace SaveState
             // check or a running install.
             if (checking || installing || IsDisposed || Disposing) return;
             checking = true;
-            var downloaded = false;
+            var gateEntered = false;
             try
             {
                 // Pushes the checking flag so the pages can show progress.
                 await Sync();
-                string source = Source();
+                string source = UpdateSource();
                 if (string.IsNullOrWhiteSpace(source))
                 {
                     if (manual) MessageBox.Show(this, "O endereço de atualizações ainda não foi configurado.", "SAVESTATE");
@@ -352,9 +352,8 @@ namespace SaveState
                     return;
                 }
                 if (!launchGate.TryEnter()) return;
-                // Despite its name, this flag records that the gate was entered, so finally
-                // releases it and re-enables the panel.
-                downloaded = true;
+                // Recorded so that finally releases the gate and re-enables the panel.
+                gateEntered = true;
                 var answer = MessageBox.Show(this, notes + "\n\nApós o download, o launcher será fechado e reaberto. Atualizar agora?", "Atualização disponível", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                 if (answer != DialogResult.Yes) return;
                 installing = true;
@@ -385,7 +384,7 @@ namespace SaveState
             }
             finally
             {
-                if (downloaded)
+                if (gateEntered)
                 {
                     launchGate.Exit();
                     if (!area.IsDisposed) area.Enabled = true;
