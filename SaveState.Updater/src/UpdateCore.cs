@@ -183,10 +183,9 @@ namespace SaveState
             string fullTarget = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(target);
             if ((File.GetAttributes(target) & FileAttributes.ReparsePoint) != 0) throw new IOException("Pasta de destino nao pode ser um link.");
-            string[] filesArray = Directory.GetFiles(stage, "*", SearchOption.AllDirectories);
             // OrderBy is stable, so only version.txt moves, to the end, and it is written after
             // every other file.
-            string[] files=filesArray.OrderBy(f=>Path.GetFileName(f).Equals("version.txt",StringComparison.OrdinalIgnoreCase)?1:0).ToArray();
+            string[] files=Directory.GetFiles(stage, "*", SearchOption.AllDirectories).OrderBy(f=>Path.GetFileName(f).Equals("version.txt",StringComparison.OrdinalIgnoreCase)?1:0).ToArray();
             string rollback=Path.Combine(Path.GetTempPath(),"SAVESTATE-rollback-"+Guid.NewGuid().ToString("N")); Directory.CreateDirectory(rollback);
             var copied=new List<string>();
             try {
@@ -240,11 +239,11 @@ namespace SaveState
             public override bool CanWrite { get { return false; } }
             public override long Length { get { throw new NotSupportedException(); } }
             public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-            public override int Read(byte[] b, int o, int c) { return inner.Read(b,o,c); }
+            public override int Read(byte[] buffer, int offset, int count) { return inner.Read(buffer,offset,count); }
             public override void Flush() { }
-            public override long Seek(long o, SeekOrigin s) { throw new NotSupportedException(); }
-            public override void SetLength(long l) { throw new NotSupportedException(); }
-            public override void Write(byte[] b, int o, int c) { throw new NotSupportedException(); }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
             protected override void Dispose(bool disposing) { if (disposing) { inner.Dispose(); response.Dispose(); } base.Dispose(disposing); }
         }
     }

@@ -72,8 +72,7 @@ namespace SaveState
                         installStarted = true;
                         await Task.Run(() => UpdateCore.Install(stage, target));
                         exit = 0;
-                        var start = new ProcessStartInfo(Path.Combine(target, "SAVESTATE.exe")) { WorkingDirectory = target, UseShellExecute = false };
-                        Process.Start(start);
+                        Process.Start(new ProcessStartInfo(Path.Combine(target, "SAVESTATE.exe")) { WorkingDirectory = target, UseShellExecute = false });
                     }
                     catch (Exception error)
                     {
