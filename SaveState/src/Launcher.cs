@@ -170,7 +170,7 @@ namespace SaveState
                     await game.ExecuteScriptAsync("document.querySelector('#settings-button')?.click()");
                 else if (GameUrl(message) != null) await LaunchGame(message);
             };
-            view.CoreWebView2.NewWindowRequested += (object s, CoreWebView2NewWindowRequestedEventArgs e) =>
+            view.CoreWebView2.NewWindowRequested += (s, e) =>
             {
                 // Marking it handled means no popup window ever opens inside the app; only https
                 // targets go to the system's default handler.
